@@ -77,10 +77,10 @@ namespace RepEmail
         }
 
         /// <summary>
-        /// Returns 0 on success, 2 when the date cannot be parsed, 3 when the file times cannot be
-        /// set, and 4 when no date line exists. The caller turns 2 to 4 into "Error 00" to "Error
-        /// 02", matching the "ERR" codes written to log here. Return 1 comes only from a null name
-        /// or the unreachable end.
+        /// Returns 0 on success, 2 when the date cannot be parsed, 3 when the file cannot be opened
+        /// or its times cannot be set, and 4 when no date line exists. The caller turns 2 to 4 into
+        /// "Error 00" to "Error 02", matching the "ERR" codes written to log here. Return 1 comes
+        /// only from a null name or the unreachable end.
         /// </summary>
         private int parseEml(string fname)
         {
@@ -91,9 +91,18 @@ namespace RepEmail
             else
                 log += "Setting file attributes " + fname + "... ";
 
-            // An exception thrown while opening or reading the file is not caught here, so it ends
-            // the worker thread and tconResult stays at 1.
-            System.IO.TextReader tr = new StreamReader(fname);
+            // A file that cannot be opened, such as one locked by another program or denied for
+            // reading, is reported as ERR 01, because its times cannot be set either.
+            System.IO.TextReader tr;
+            try
+            {
+                tr = new StreamReader(fname);
+            }
+            catch (Exception)
+            {
+                log += "ERR 01\n";
+                return 3;
+            }
             bool isFinishedNotFound = true;
 
             string buff_X = null;
@@ -252,9 +261,9 @@ namespace RepEmail
         }
 
         /// <summary>
-        /// Recurses depth-first. A folder denied with UnauthorizedAccessException is logged and
-        /// skipped together with its subfolders, but files already added from it stay in the list.
-        /// Other IO exceptions propagate to the caller.
+        /// Recurses depth-first. A folder that is denied or raises another IO exception, such as an
+        /// over-long path or a folder removed during the scan, is logged and skipped together with
+        /// its subfolders, but files already added from it stay in the list.
         /// </summary>
         private void AddFiles(string path, string mask, IList<string> files)
         {
@@ -265,7 +274,7 @@ namespace RepEmail
                 Directory.GetFiles(path, mask).ToList().ForEach(s => files.Add(s));
                 Directory.GetDirectories(path).ToList().ForEach(s => AddFiles(s, mask, files));
             }
-            catch (UnauthorizedAccessException)
+            catch (Exception ex) when (ex is UnauthorizedAccessException || ex is IOException)
             {
                 if (language==1)
                     log += "Adresář " + path + " nelze otevřít, vynechávám...\n";
