@@ -105,20 +105,19 @@ namespace RepEmail
             }
             bool isFinishedNotFound = true;
 
-            string buff_X = null;
-            while ((buff_X = tr.ReadLine()) != null)
+            string line = null;
+            while ((line = tr.ReadLine()) != null)
             {
                 // The line is read as far as index 4 below, so shorter lines are skipped. Five
                 // characters would be enough for "Date:", but seven are required.
-                if (buff_X.Length < 7) continue;
+                if (line.Length < 7) continue;
 
-                string buff = buff_X.Substring(0, 5);
-                DateTime _date;
+                DateTime date;
 
                 // Only the first line starting with "Date:" is used, and the method returns inside
                 // this block whatever the outcome. The match is case-sensitive, and a folded
                 // header that continues on the next line is never read.
-                if (buff == "Date:")
+                if (line.Substring(0, 5) == "Date:")
                 {
                     isFinishedNotFound = false;
 
@@ -126,12 +125,12 @@ namespace RepEmail
                     // 14:07:09 +0100" splits to day at index 2, month 3, year 4, time 5. Without
                     // one, "Date: 5 Mar 2013 14:07:09" shifts each field one index left, which the
                     // catch block below handles.
-                    string[] buff_ = buff_X.Split(' ');
+                    string[] fields = line.Split(' ');
                     try
                     {
 
                         int month = 1;
-                        switch (buff_[3])
+                        switch (fields[3])
                         {
                             case "Jan": month = 1; break;
                             case "Feb": month = 2; break;
@@ -147,11 +146,11 @@ namespace RepEmail
                             case "Dec": month = 12; break;
                         }
 
-                        string[] time = buff_[5].Split(':');
+                        string[] time = fields[5].Split(':');
                         // The time zone field is ignored, so the date is used as written in the
                         // header and applied as local time. The time field must have three
                         // colon-separated parts, or parsing fails.
-                        _date = new DateTime(Int32.Parse(buff_[4]), month, Int32.Parse(buff_[2]), Int32.Parse(time[0]), Int32.Parse(time[1]), Int32.Parse(time[2]));
+                        date = new DateTime(Int32.Parse(fields[4]), month, Int32.Parse(fields[2]), Int32.Parse(time[0]), Int32.Parse(time[1]), Int32.Parse(time[2]));
                     }
                     catch (Exception)
                     {
@@ -161,7 +160,7 @@ namespace RepEmail
                         try
                         {
                             int month = 1;
-                            switch (buff_[2])
+                            switch (fields[2])
                             {
                                 case "Jan": month = 1; break;
                                 case "Feb": month = 2; break;
@@ -177,8 +176,8 @@ namespace RepEmail
                                 case "Dec": month = 12; break;
                             }
 
-                            string[] time = buff_[4].Split(':');
-                            _date = new DateTime(Int32.Parse(buff_[3]), month, Int32.Parse(buff_[1]), Int32.Parse(time[0]), Int32.Parse(time[1]), Int32.Parse(time[2]));
+                            string[] time = fields[4].Split(':');
+                            date = new DateTime(Int32.Parse(fields[3]), month, Int32.Parse(fields[1]), Int32.Parse(time[0]), Int32.Parse(time[1]), Int32.Parse(time[2]));
                         }
                         catch (Exception)
                         {
@@ -194,9 +193,9 @@ namespace RepEmail
 
                     try
                     {
-                        File.SetCreationTime(fname, _date);
-                        File.SetLastAccessTime(fname, _date);
-                        File.SetLastWriteTime(fname, _date);
+                        File.SetCreationTime(fname, date);
+                        File.SetLastAccessTime(fname, date);
+                        File.SetLastWriteTime(fname, date);
                     }
                     catch (Exception)
                     {
