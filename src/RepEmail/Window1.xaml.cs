@@ -361,26 +361,22 @@ namespace RepEmail
 
         private void label7_MouseLeave(object sender, MouseEventArgs e)
         {
-            Color c = Colors.Transparent;
-            label7.Background = new SolidColorBrush(c);
+            label7.Background = new SolidColorBrush(Colors.Transparent);
         }
 
         private void label7_MouseEnter(object sender, MouseEventArgs e)
         {
-            Color c = Colors.LightBlue;
-            label7.Background = new SolidColorBrush(c);
+            label7.Background = new SolidColorBrush(Colors.LightBlue);
         }
 
         private void label6_MouseLeave(object sender, MouseEventArgs e)
         {
-            Color c = Colors.Transparent;
-            label6.Background = new SolidColorBrush(c);
+            label6.Background = new SolidColorBrush(Colors.Transparent);
         }
 
         private void label6_MouseEnter(object sender, MouseEventArgs e)
         {
-            Color c = Colors.LightBlue;
-            label6.Background = new SolidColorBrush(c);
+            label6.Background = new SolidColorBrush(Colors.LightBlue);
         }
 
         /// <summary>
