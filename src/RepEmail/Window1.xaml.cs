@@ -103,7 +103,7 @@ namespace RepEmail
                 log += "ERR 01\n";
                 return 3;
             }
-            bool isFinishedNotFound = true;
+            bool isDateNotFound = true;
 
             string line = null;
             while ((line = tr.ReadLine()) != null)
@@ -119,7 +119,7 @@ namespace RepEmail
                 // header that continues on the next line is never read.
                 if (line.Substring(0, 5) == "Date:")
                 {
-                    isFinishedNotFound = false;
+                    isDateNotFound = false;
 
                     // Two header layouts are tried. With a weekday, "Date: Tue, 5 Mar 2013
                     // 14:07:09 +0100" splits to day at index 2, month 3, year 4, time 5. Without
@@ -212,7 +212,7 @@ namespace RepEmail
 
             tr.Close();
 
-            if (isFinishedNotFound)
+            if (isDateNotFound)
             {
                 log += "ERR 02\n";
                 return 4;
